@@ -115,11 +115,11 @@ Node Level(PackedScene next, bool debug)
 	finish.Set("_anim", open);
 	On(finish, "body_entered", level, "_OnNodeFinishEntered");
 
-	// Points 0, 2 and 3 against the player's 1 show each touch rule; 3 is past the gradient's last colour.
+	// Points 0, 2 and 5 let each touch rule be shown; 5 is past the gradient's last colour.
 	EnemyManager enemyManager = N(level, "EnemyManager", new EnemyManager { ProcessMode = Pausable }, "_finish", finish, "_richTextLabelFontSize", 48, "_deadModifier", new Vector3(0, 2, 0));
 	enemyManager.Set("_richTextLabel", N(enemyManager, "TargetsLabel", new RichTextLabel()));
-	Gradient gradient = new() { Colors = new[] { new Color(1, 1, 1), new Color(1, 1, 0), new Color(1, 0, 0) } };
-	foreach ((int number, int points) in new[] { (1, 0), (2, 2), (3, 3) })
+	Gradient gradient = new() { Colors = new[] { new Color(1, 1, 1), new Color(1, 1, 0), new Color(1, 0.5f, 0), new Color(1, 0, 0) } };
+	foreach ((int number, int points) in new[] { (1, 0), (2, 2), (3, 5) })
 	{
 		Enemy enemy = N(enemyManager, "Enemy" + number, new Enemy { Position = new Vector3(number * 4 - 8, 0, -8) }, "_points", points, "_pointsGradient", gradient);
 		N(enemy, "CollisionShape3D", new CollisionShape3D());
