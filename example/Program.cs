@@ -166,8 +166,8 @@ object Value(string text) => text switch
 {
 	"-" => null,
 	"true" or "false" => bool.Parse(text),
-	_ when double.TryParse(text, out double number) => number,
 	_ when text.Split(',') is [string x, string y, string z] => new Vector3(float.Parse(x), float.Parse(y), float.Parse(z)),
+	_ when double.TryParse(text, out double number) => number,
 	// A path that nothing registered stands for a scene file that cannot load.
 	_ when text.StartsWith("res://") => ResourceLoader.Load<Resource>(text) ?? new PackedScene { ResourcePath = text },
 	_ => Find(text),

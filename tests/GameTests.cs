@@ -9,7 +9,6 @@ using Xunit;
 public class GameTests
 {
 	private const string Level = "emit Menu/StartButton pressed;wait 1;";
-	private const string Enemies = "Level/EnemyManager/";
 
 	// Runs the start with the commands (split at ';'); returns its lines after the menu came up, joined by ';'.
 	private static string Run(string commands)
@@ -23,6 +22,14 @@ public class GameTests
 		process.WaitForExit();
 		Assert.Equal("scene Menu res://ui/menu/menu.tscn", lines[0]);
 		return string.Join(";", lines.Skip(1));
+	}
+
+	// Starts level 1 from the menu, then runs the commands there.
+	private static string InLevel(string commands)
+	{
+		string output = Run(Level + commands);
+		Assert.StartsWith("scene Level res://levels/level1.tscn;", output);
+		return output.Substring(output.IndexOf(';') + 1);
 	}
 
 	[Fact]
@@ -95,25 +102,24 @@ public class GameTests
 	[Fact]
 	public void PauseToggles_ContinueDropsTheNextClick_SettingsApplyOnResume()
 	{
-		string[] output = Run(Level + "action ui_pause;wait 1;get Level/PauseMenu Visible;show;action ui_pause;wait 1;show;" +
+		string[] output = InLevel("action ui_pause;wait 1;get Level/PauseMenu Visible;show;action ui_pause;wait 1;show;" +
 			"action ui_pause;wait 1;emit Level/PauseMenu/SettingsButton pressed;set SettingsDialog/MouseSense Value 0.5;" +
 			"get Level/Player MouseSensivity;emit Level/PauseMenu/ContinueButton pressed;get Level/Player MouseSensivity;" +
 			"set Level/Player/CameraNode/AttackRay Collider Level/EnemyManager/Enemy2;action ui_lmb;wait 2;get Level/Player GlobalPosition;" +
 			"action ui_lmb;wait 2;get Level/Player GlobalPosition").Split(';');
-		Assert.Equal("True", output[1]);
-		Assert.Contains("paused=True mouse=Visible", output[2]);
-		Assert.Contains("paused=False mouse=Captured", output[3]);
-		Assert.Equal(new[] { "0.2", "0.5", "(0, 0, 0)", "(0, 0, -0.13333334)" }, output[4..]);
+		Assert.Equal("True", output[0]);
+		Assert.Contains("paused=True mouse=Visible", output[1]);
+		Assert.Contains("paused=False mouse=Captured", output[2]);
+		Assert.Equal(new[] { "0.2", "0.5", "(0, 0, 0)", "(0, 0, -0.13333334)" }, output[3..]);
 	}
 
 	[Fact]
 	public void RestartReloadsAndMenuAsksFirst()
 	{
 		Assert.Equal("2;scene Level res://levels/level1.tscn;1;scene Level res://levels/level1.tscn;True;scene Menu res://ui/menu/menu.tscn",
-			string.Join(";", Run(Level + "emit Level/EnemyManager/Enemy1/Area body_entered Level/Player;get Level/Player Points;" +
+			InLevel("emit Level/EnemyManager/Enemy1/Area body_entered Level/Player;get Level/Player Points;" +
 			"action ui_restart;wait 1;get Level/Player Points;emit Level/PauseMenu/RestartButton pressed;" +
-			"action ui_pause;wait 1;emit Level/PauseMenu/MenuButton pressed;get Level/ExitConfirm Visible;emit Level/ExitConfirm confirmed;wait 1")
-			.Split(';').Skip(1)));
+			"action ui_pause;wait 1;emit Level/PauseMenu/MenuButton pressed;get Level/ExitConfirm Visible;emit Level/ExitConfirm confirmed;wait 1"));
 	}
 
 	[Fact]
@@ -125,15 +131,89 @@ public class GameTests
 	[Fact]
 	public void PlayerLooksAimsDashesAndDies()
 	{
-		string output = Run(Level + "mouse 100 1000;action ui_lmb;wait 1;get Level/Player/CameraNode RotationDegrees;get Level/Player RotationDegrees;" +
+		string output = InLevel("mouse 100 1000;action ui_lmb;wait 1;get Level/Player/CameraNode RotationDegrees;get Level/Player RotationDegrees;" +
 			"get Level/Player GlobalPosition;get Level/Player/Aim Visible;set Level/Player/CameraNode/AttackRay Collider Level/EnemyManager/Enemy2;" +
 			"action ui_lmb;wait 10;mouse 0 -100;wait 1;get Level/Player/CameraNode RotationDegrees;get Level/Player/Aim Visible;" +
 			"get Level/Player/CameraAnim CurrentAnimation;get Level/Player/CameraNode/Camera Fov;wait 60;get Level/Player GlobalPosition;" +
 			"get Level/Player/CameraAnim CurrentAnimation;get Level/Player/CameraNode/Camera Fov;wait 60;get Level/Player/PointsLabel Scale;" +
 			"emit Level/EnemyManager/Wall/Area body_entered Level/Player;get Level/Player/FxAnim CurrentAnimation;get Level/Player/PointsLabel Text;" +
 			"wait 1;get Level/Player/DeathScreen Visible;wait 1;get Level/Player/DeathScreen Visible;wait 6;get Level/Player/PointsLabel Scale");
-		Assert.Equal("scene Level res://levels/level1.tscn;(-80, 0, 0);(0, -110, 0);(0, 0, 0);False;(-80, 0, 0);True;run;98.59216;" +
+		Assert.Equal("(-80, 0, 0);(0, -110, 0);(0, 0, 0);False;(-80, 0, 0);True;run;98.59216;" +
 			"(0, 0, -7.599998);;75.7919;(1, 1);damage;[wave amp=25 freq=8][rainbow freq=.1 sat=.8 val=.8 speed=.2]\t↯ 0[/rainbow][/wave];" +
 			"False;True;(1.5, 1.5)", output);
+	}
+
+	[Fact]
+	public void EnemyShowsPointsTracksThePlayerAndShoots()
+	{
+		Assert.Equal("0;Color { R = 1, G = 1, B = 1, A = 1 };5;Color { R = 1, G = 0, B = 0, A = 1 };48;(-9.520202, -153.43495, 0);True;0",
+			InLevel("get Level/EnemyManager/Enemy1/Label Text;get Level/EnemyManager/Enemy1/Label Modulate;get Level/EnemyManager/Enemy3/Label Text;" +
+			"get Level/EnemyManager/Enemy3/Label Modulate;get Level/EnemyManager/Enemy1/Label FontSize;wait 1;get Level/EnemyManager/Enemy1/Head RotationDegrees;" +
+			"set Level/EnemyManager/Enemy1/Head/RayCast Collider Level/Player;wait 31;get Level/EnemyManager/Enemy1/Beam Visible;wait 30;get Level/Player Points"));
+	}
+
+	[Fact]
+	public void ShotMissesWhenThePlayerLeftTheRay()
+	{
+		Assert.Equal("1", InLevel("set Level/EnemyManager/Enemy1/Head/RayCast Collider Level/Player;wait 31;" +
+			"set Level/EnemyManager/Enemy1/Head/RayCast Collider -;wait 40;get Level/Player Points"));
+	}
+
+	[Fact]
+	public void TouchRules_HigherGainsEqualLosesLowerDropsToZero()
+	{
+		Assert.Equal("2;impact;1;0", InLevel("emit Level/EnemyManager/Enemy1/Area body_entered Level/Player;get Level/Player Points;" +
+			"get Level/Player/FxAnim CurrentAnimation;set Level/Player Points 2;emit Level/EnemyManager/Enemy2/Area body_entered Level/Player;" +
+			"get Level/Player Points;set Level/Player Points 2;emit Level/EnemyManager/Enemy3/Area body_entered Level/Player;get Level/Player Points"));
+	}
+
+	[Fact]
+	public void TouchedEnemyFallsApartAndLeavesTheCount()
+	{
+		string output = InLevel("emit Level/EnemyManager/Enemy1/Area body_entered Level/Crate;get Level/EnemyManager/Enemy1 Dead;" +
+			"emit Level/EnemyManager/Enemy1/Area body_entered Level/Player;get Level/EnemyManager/Enemy1/Head Freeze;" +
+			"get Level/EnemyManager/Enemy1/Head LinearVelocity;get Level/EnemyManager/Enemy1/Label Visible;wait 1;" +
+			"get Level/EnemyManager/Enemy1/Head/CollisionShape3D Disabled;get Level/EnemyManager/Enemy1/CollisionShape3D Disabled;get Level/EnemyManager/TargetsLabel Text");
+		Assert.StartsWith("False;False;(4.472136, 2, 8.944272);False;False;True;", output);
+		Assert.Contains("Целей осталось: 2 из 3", output);
+	}
+
+	[Fact]
+	public void EnemyPastItsDieDistanceGivesAPoint()
+	{
+		Assert.Equal("False;True;2;dead", InLevel("set Level/EnemyManager/Enemy3 GlobalPosition 4,0,1;wait 1;get Level/EnemyManager/Enemy3 Dead;" +
+			"set Level/EnemyManager/Enemy3 GlobalPosition 4,0,2;wait 1;get Level/EnemyManager/Enemy3 Dead;get Level/Player Points;get Level/EnemyManager/Enemy3/Anim CurrentAnimation"));
+	}
+
+	[Fact]
+	public void DamagingWallCostsItsDamageAndStays()
+	{
+		string output = InLevel("get Level/EnemyManager/Wall/Label1 Text;get Level/EnemyManager/Wall/Label2 Text;set Level/Player Points 3;" +
+			"emit Level/EnemyManager/Wall/Area body_entered Level/Player;wait 1;get Level/Player Points;get Level/EnemyManager/Wall Dead;get Level/EnemyManager/TargetsLabel Text");
+		Assert.StartsWith("-2↯;-2↯;1;False;", output);
+		Assert.Contains("Целей осталось: 3 из 3", output);
+	}
+
+	[Fact]
+	public void CrateFallsApartOnce()
+	{
+		Assert.Equal("True;False;False;(-10, 0, 0);(-10, 0, 0)", InLevel("emit Level/Crate/Area body_entered Level/Player;wait 1;get Level/Crate Freeze;" +
+			"get Level/Crate/Piece1 Freeze;get Level/Crate/Piece2/CollisionShape3D Disabled;get Level/Crate/Piece1 LinearVelocity;" +
+			"emit Level/Crate/Area body_entered Level/Player;get Level/Crate/Piece1 LinearVelocity"));
+	}
+
+	[Fact]
+	public void WholePlayThroughBothLevelsAndTheCutsceneBackToTheMenu()
+	{
+		const string clear = "emit Level/EnemyManager/Enemy1/Area body_entered Level/Player;emit Level/EnemyManager/Enemy2/Area body_entered Level/Player;" +
+			"set Level/EnemyManager/Enemy3 GlobalPosition 20,0,-8;wait 2;get Level/Finish Openned;get Level/Player LevelComplete;";
+		string output = InLevel("get Level/Player LevelComplete;" + clear + "get Level/Finish/Anim CurrentAnimation;get Level/EnemyManager/TargetsLabel Text;" +
+			"emit Level/Finish body_entered Level/Crate;wait 1;emit Level/Finish body_entered Level/Player;wait 1;" + clear +
+			"emit Level/Finish body_entered Level/Player;wait 1;wait 300;show;wait 2");
+		Assert.Contains("False;True;True;open;", output);
+		Assert.Contains("Целей осталось: 0 из 3", output);
+		Assert.Contains("[/wave];scene Level res://levels/level2.tscn;True;True;scene Cutscene res://levels/cutscene.tscn;" +
+			"scene=Cutscene res://levels/cutscene.tscn", output);
+		Assert.EndsWith("music=res://music/cutscene.ogg@5.00s;scene -;scene Menu res://ui/menu/menu.tscn", output);
 	}
 }
