@@ -54,7 +54,6 @@ namespace Godot
 		public Vector3 RotationDegrees { get; set; }
 		public Vector3 Scale { get; set; } = Vector3.One;
 		public bool Visible { get; set; } = true;
-		public void Show() => Visible = true;
 		public void Hide() => Visible = false;
 
 		// Translation only: the parent's global position plus the own one.
