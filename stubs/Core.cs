@@ -193,9 +193,10 @@ namespace Godot
 		public void Frame(double delta = 1.0 / 60)
 		{
 			List<Node> nodes = Root.All().ToList();
+			IEnumerable<Node> running = nodes.Where(n => n.IsInsideTree() && n.CanProcess());
 			foreach (InputEvent @event in Input.Events)
-				foreach (Node node in nodes.Where(n => n.IsInsideTree() && n.CanProcess())) node._Input(@event);
-			foreach (Node node in nodes.Where(n => n.IsInsideTree() && n.CanProcess())) node._Process(delta);
+				foreach (Node node in running) node._Input(@event);
+			foreach (Node node in running) node._Process(delta);
 			Tweens.RemoveAll(tween => !tween.Advance(delta));
 			Input.Events.Clear();
 			Input.Pressed.Clear();

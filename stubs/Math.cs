@@ -19,7 +19,7 @@ namespace Godot
 		public static Vector3 operator /(Vector3 v, float s) => new(v.X / s, v.Y / s, v.Z / s);
 		public float Length() => MathF.Sqrt(X * X + Y * Y + Z * Z);
 		public float DistanceTo(Vector3 to) => (to - this).Length();
-		public Vector3 DirectionTo(Vector3 to) => (to - this).Length() == 0 ? Zero : (to - this) / (to - this).Length();
+		public Vector3 DirectionTo(Vector3 to) => DistanceTo(to) == 0 ? Zero : (to - this) / DistanceTo(to);
 		public Vector3 MoveToward(Vector3 to, float delta) => DistanceTo(to) <= delta ? to : this + DirectionTo(to) * delta;
 		public override string ToString() => $"({X}, {Y}, {Z})";
 	}

@@ -59,9 +59,11 @@ namespace Godot
 		// Translation only: the parent's global position plus the own one.
 		public Vector3 GlobalPosition
 		{
-			get => (GetParentOrNull<Node3D>()?.GlobalPosition ?? Vector3.Zero) + Position;
-			set => Position = value - (GetParentOrNull<Node3D>()?.GlobalPosition ?? Vector3.Zero);
+			get => _ParentGlobalPosition() + Position;
+			set => Position = value - _ParentGlobalPosition();
 		}
+
+		private Vector3 _ParentGlobalPosition() => GetParentOrNull<Node3D>()?.GlobalPosition ?? Vector3.Zero;
 
 		public Vector3 Rotation
 		{
