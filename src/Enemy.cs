@@ -44,11 +44,12 @@ public partial class Enemy : PhysycsBody
 		    _label.Text = _points.ToString();
 		    // Clamps to the last colour index so GetColor stays inside the gradient; the label
 		    // text is set before this.
-		    if (_points >= _pointsGradient.Colors.Length)
+		    int colorIndex = _points;
+		    if (colorIndex >= _pointsGradient.Colors.Length)
 		    {
-			    _points = _pointsGradient.Colors.Length-1;
+			    colorIndex = _pointsGradient.Colors.Length-1;
 		    }
-			_label.Modulate = _pointsGradient.GetColor(_points);
+			_label.Modulate = _pointsGradient.GetColor(colorIndex);
 		}
 	    
 	    _initialPosition = GlobalPosition;
@@ -129,6 +130,7 @@ public partial class Enemy : PhysycsBody
     {
 	    if (_head == null) return;
 	    _SetCylinderBetweenPointsAlt(_targetPosition);
+	    if (_shootingMesh == null) return;
 	    _shootingMesh.Visible = true;
 	    CreateTween().TweenProperty(_shootingMesh,
 		     "visible", false, _shootingSpeed);
@@ -153,7 +155,7 @@ public partial class Enemy : PhysycsBody
 		base._Activate(activate, _direction);
 		if (Dead)
 		{
-			_enemyManager.RemoveEnemy(this);
+			_enemyManager?.RemoveEnemy(this);
 
             // Any running animation other than "dead" is stopped, so the death animation started
             // when knocked away keeps playing.

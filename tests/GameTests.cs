@@ -153,10 +153,11 @@ public class GameTests
 	}
 
 	[Fact]
-	public void ShotMissesWhenThePlayerLeftTheRay()
+	public void ShotMissesWhenThePlayerLeftTheRay_LandsWithNoBeam()
 	{
-		Assert.Equal("1", InLevel("set Level/EnemyManager/Enemy1/Head/RayCast Collider Level/Player;wait 31;" +
-			"set Level/EnemyManager/Enemy1/Head/RayCast Collider -;wait 40;get Level/Player Points"));
+		Assert.Equal("1;Cylinder MeshInstance3D is not assigned!;0", InLevel("set Level/EnemyManager/Enemy1/Head/RayCast Collider Level/Player;wait 31;" +
+			"set Level/EnemyManager/Enemy1/Head/RayCast Collider -;wait 40;get Level/Player Points;set Level/EnemyManager/Enemy2 _shootingMesh -;" +
+			"set Level/EnemyManager/Enemy2/Head/RayCast Collider Level/Player;wait 61;get Level/Player Points"));
 	}
 
 	[Fact]
@@ -164,7 +165,7 @@ public class GameTests
 	{
 		Assert.Equal("2;impact;1;0", InLevel("emit Level/EnemyManager/Enemy1/Area body_entered Level/Player;get Level/Player Points;" +
 			"get Level/Player/FxAnim CurrentAnimation;set Level/Player Points 2;emit Level/EnemyManager/Enemy2/Area body_entered Level/Player;" +
-			"get Level/Player Points;set Level/Player Points 2;emit Level/EnemyManager/Enemy3/Area body_entered Level/Player;get Level/Player Points"));
+			"get Level/Player Points;set Level/Player Points 4;emit Level/EnemyManager/Enemy3/Area body_entered Level/Player;get Level/Player Points"));
 	}
 
 	[Fact]
@@ -189,9 +190,11 @@ public class GameTests
 	public void DamagingWallCostsItsDamageAndStays()
 	{
 		string output = InLevel("get Level/EnemyManager/Wall/Label1 Text;get Level/EnemyManager/Wall/Label2 Text;set Level/Player Points 3;" +
-			"emit Level/EnemyManager/Wall/Area body_entered Level/Player;wait 1;get Level/Player Points;get Level/EnemyManager/Wall Dead;get Level/EnemyManager/TargetsLabel Text");
+			"emit Level/EnemyManager/Wall/Area body_entered Level/Player;wait 1;get Level/Player Points;get Level/EnemyManager/Wall Dead;get Level/EnemyManager/TargetsLabel Text;" +
+			"set Level/EnemyManager/Wall Freeze false;set Level/EnemyManager/Wall GlobalPosition 0,0,20;wait 1");
 		Assert.StartsWith("-2↯;-2↯;1;False;", output);
 		Assert.Contains("Целей осталось: 3 из 3", output);
+		Assert.DoesNotContain("error", output);
 	}
 
 	[Fact]
