@@ -23,14 +23,14 @@ T Res<T>(string path, T resource) where T : Resource
 }
 
 // A node as a scene file gives it: its name, its parent, its exported members.
-T N<T>(Node parent, string name, T node, params object[] exports) where T : Node
+T Add<T>(Node parent, string name, T node, params object[] exports) where T : Node
 {
 	node.Name = name;
 	parent?.AddChild(node);
-	return E(node, exports);
+	return Exports(node, exports);
 }
 
-T E<T>(T node, params object[] exports) where T : Node
+T Exports<T>(T node, params object[] exports) where T : Node
 {
 	for (int i = 0; i < exports.Length; i += 2) node.Set((string)exports[i], exports[i + 1]);
 	return node;
@@ -49,12 +49,12 @@ PackedScene level2 = Res("res://levels/level2.tscn", new PackedScene());
 PackedScene cutscene = Res("res://levels/cutscene.tscn", new PackedScene());
 
 // Autoloads, in the project's order.
-GlobalAudioPlayer audio = N(tree.Root, "GlobalAudioPlayer", new GlobalAudioPlayer());
-SceneManager sceneManager = N(null, "SceneManager", new SceneManager());
-Control loading = N(sceneManager, "LoadingScreen", new Control());
-tree.Root.AddChild(E(sceneManager, "_loadingScreen", loading, "_progressBar", N(loading, "ProgressBar", new ProgressBar())));
-SettingsDialog settings = N(null, "SettingsDialog", new SettingsDialog { ProcessMode = Always });
-settings.Set("_audioPlayer", N(settings, "Sample", new AudioStreamPlayer { Stream = sample }));
+GlobalAudioPlayer audio = Add(tree.Root, "GlobalAudioPlayer", new GlobalAudioPlayer());
+SceneManager sceneManager = Add(null, "SceneManager", new SceneManager());
+Control loading = Add(sceneManager, "LoadingScreen", new Control());
+tree.Root.AddChild(Exports(sceneManager, "_loadingScreen", loading, "_progressBar", Add(loading, "ProgressBar", new ProgressBar())));
+SettingsDialog settings = Add(null, "SettingsDialog", new SettingsDialog { ProcessMode = Always });
+settings.Set("_audioPlayer", Add(settings, "Sample", new AudioStreamPlayer { Stream = sample }));
 foreach ((Control control, string field, string method) in new (Control, string, string)[] {
 	(new HSlider { Name = "Master" }, "_soundSlider_master", "_OnMasterSliderValueChanged"),
 	(new HSlider { Name = "Music" }, "_soundSlider_music", "_OnMusicliderValueChanged"),
@@ -72,78 +72,78 @@ tree.Root.AddChild(settings);
 
 menuScene.Build = () =>
 {
-	Menu menu = N(null, "Menu", new Menu(), "_gameScene", level1);
-	menu.Set("_windowAbout", N(menu, "AboutWindow", new AcceptDialog()));
+	Menu menu = Add(null, "Menu", new Menu(), "_gameScene", level1);
+	menu.Set("_windowAbout", Add(menu, "AboutWindow", new AcceptDialog()));
 	foreach ((string name, string method) in new[] { ("StartButton", "_OnStartButtonPressed"), ("AboutButton", "_OnAboutButtonPressed"),
 		("SettingsButton", "_OnSettingsButtonPressed"), ("ExitButton", "_OnExitButtonPresed") })
 	{
-		CustomButton button = N(menu, name, new CustomButton());
-		button.Set("_audioStreamPlayer", N(button, "Hover", new AudioStreamPlayer { Stream = hover }));
+		CustomButton button = Add(menu, name, new CustomButton());
+		button.Set("_audioStreamPlayer", Add(button, "Hover", new AudioStreamPlayer { Stream = hover }));
 		On(button, "pressed", menu, method);
 		On(button, "mouse_entered", button, "_OnMouseEntered");
 	}
-	N(menu, "Music", new AudioStarter(), "_stream", menuMusic);
+	Add(menu, "Music", new AudioStarter(), "_stream", menuMusic);
 	return menu;
 };
 
 Node Level(PackedScene next, bool debug)
 {
-	PlayingScene level = N(null, "Level", new PlayingScene { ProcessMode = Always }, "_nextLevel", next, "_debug", debug);
-	Player player = N(level, "Player", new Player { ProcessMode = Pausable });
-	Node3D cameraNode = N(player, "CameraNode", new Node3D { Position = new Vector3(0, 1.5f, 0) });
-	AnimationPlayer cameraAnim = N(player, "CameraAnim", new AnimationPlayer { AssignedAnimation = "run" });
+	PlayingScene level = Add(null, "Level", new PlayingScene { ProcessMode = Always }, "_nextLevel", next, "_debug", debug);
+	Player player = Add(level, "Player", new Player { ProcessMode = Pausable });
+	Node3D cameraNode = Add(player, "CameraNode", new Node3D { Position = new Vector3(0, 1.5f, 0) });
+	AnimationPlayer cameraAnim = Add(player, "CameraAnim", new AnimationPlayer { AssignedAnimation = "run" });
 	cameraAnim.AddAnimation("run", 0.5, true);
-	AnimationPlayer fxAnim = N(player, "FxAnim", new AnimationPlayer());
+	AnimationPlayer fxAnim = Add(player, "FxAnim", new AnimationPlayer());
 	fxAnim.AddAnimation("impact", 0.3, false);
 	fxAnim.AddAnimation("damage", 0.3, false);
-	E(player, "_cameraNode", cameraNode, "_camera", N(cameraNode, "Camera", new Camera3D()),
-		"_attackRay", N(cameraNode, "AttackRay", new RayCast3D()), "_cameraAnim", cameraAnim, "_fxAnim", fxAnim,
-		"_textLabel", N(player, "PointsLabel", new RichTextLabel()), "_pushedTextScale", new Vector2(1.5f, 1.5f),
-		"_aim", N(player, "Aim", new Control()), "_deathScreen", N(player, "DeathScreen", new Control { Visible = false }));
+	Exports(player, "_cameraNode", cameraNode, "_camera", Add(cameraNode, "Camera", new Camera3D()),
+		"_attackRay", Add(cameraNode, "AttackRay", new RayCast3D()), "_cameraAnim", cameraAnim, "_fxAnim", fxAnim,
+		"_textLabel", Add(player, "PointsLabel", new RichTextLabel()), "_pushedTextScale", new Vector2(1.5f, 1.5f),
+		"_aim", Add(player, "Aim", new Control()), "_deathScreen", Add(player, "DeathScreen", new Control { Visible = false }));
 
-	Control pauseMenu = N(level, "PauseMenu", new Control { Visible = false });
+	Control pauseMenu = Add(level, "PauseMenu", new Control { Visible = false });
 	foreach ((string name, string method) in new[] { ("ContinueButton", "_OnContinueButtonPressed"), ("SettingsButton", "_OnSettingsButtonPressed"),
 		("RestartButton", "_OnRestartButtonPressed"), ("MenuButton", "_OnMenuButtonPressed") })
-		On(N(pauseMenu, name, new TextureButton()), "pressed", level, method);
-	AcceptDialog exitConfirm = N(level, "ExitConfirm", new AcceptDialog());
+		On(Add(pauseMenu, name, new TextureButton()), "pressed", level, method);
+	AcceptDialog exitConfirm = Add(level, "ExitConfirm", new AcceptDialog());
 	On(exitConfirm, "confirmed", level, "_OnExitConfirm");
-	E(level, "_exitWindowConfirm", exitConfirm, "_pauseMenu", pauseMenu, "_player", player);
+	Exports(level, "_exitWindowConfirm", exitConfirm, "_pauseMenu", pauseMenu, "_player", player);
 
-	Finish finish = N(level, "Finish", new Finish { ProcessMode = Pausable, Position = new Vector3(0, 0, -20) });
-	AnimationPlayer open = N(finish, "Anim", new AnimationPlayer());
+	Finish finish = Add(level, "Finish", new Finish { ProcessMode = Pausable, Position = new Vector3(0, 0, -20) });
+	AnimationPlayer open = Add(finish, "Anim", new AnimationPlayer());
 	open.AddAnimation("open", 1, false);
 	finish.Set("_anim", open);
 	On(finish, "body_entered", level, "_OnNodeFinishEntered");
 
 	// Points 0, 2 and 5 let each touch rule be shown; 5 is past the gradient's last colour.
-	EnemyManager enemyManager = N(level, "EnemyManager", new EnemyManager { ProcessMode = Pausable }, "_finish", finish, "_richTextLabelFontSize", 48, "_deadModifier", new Vector3(0, 2, 0));
-	enemyManager.Set("_richTextLabel", N(enemyManager, "TargetsLabel", new RichTextLabel()));
+	EnemyManager enemyManager = Add(level, "EnemyManager", new EnemyManager { ProcessMode = Pausable }, "_finish", finish, "_richTextLabelFontSize", 48, "_deadModifier", new Vector3(0, 2, 0));
+	enemyManager.Set("_richTextLabel", Add(enemyManager, "TargetsLabel", new RichTextLabel()));
 	Gradient gradient = new() { Colors = new[] { new Color(1, 1, 1), new Color(1, 1, 0), new Color(1, 0.5f, 0), new Color(1, 0, 0) } };
 	foreach ((int number, int points) in new[] { (1, 0), (2, 2), (3, 5) })
 	{
-		Enemy enemy = N(enemyManager, "Enemy" + number, new Enemy { Position = new Vector3(number * 4 - 8, 0, -8) }, "_points", points, "_pointsGradient", gradient);
-		N(enemy, "CollisionShape3D", new CollisionShape3D());
-		RigidBody3D head = N(enemy, "Head", new RigidBody3D { Position = new Vector3(0, 1.5f, 0) });
-		N(head, "CollisionShape3D", new CollisionShape3D());
-		AnimationPlayer anim = N(enemy, "Anim", new AnimationPlayer());
+		Enemy enemy = Add(enemyManager, "Enemy" + number, new Enemy { Position = new Vector3(number * 4 - 8, 0, -8) }, "_points", points, "_pointsGradient", gradient);
+		Add(enemy, "CollisionShape3D", new CollisionShape3D());
+		RigidBody3D head = Add(enemy, "Head", new RigidBody3D { Position = new Vector3(0, 1.5f, 0) });
+		Add(head, "CollisionShape3D", new CollisionShape3D());
+		AnimationPlayer anim = Add(enemy, "Anim", new AnimationPlayer());
 		anim.AddAnimation("shooting", 1, false, new(0, enemy, "set", "_isShooting", true), new(0.5, enemy, "_ShowShoot"),
 			new(1, enemy, "_FinishShooting"), new(1, enemy, "set", "_isShooting", false));
 		anim.AddAnimation("dead", 1, false);
-		On(N(enemy, "Area", new Area3D()), "body_entered", enemy, "_OnAreaBodyEntered");
-		E(enemy, "_label", N(enemy, "Label", new Label3D()), "_head", head, "_rayCast", N(head, "RayCast", new RayCast3D()),
-			"_animationPlayer", anim, "_shootingMesh", N(enemy, "Beam", new MeshInstance3D()));
+		On(Add(enemy, "Area", new Area3D()), "body_entered", enemy, "_OnAreaBodyEntered");
+		Exports(enemy, "_label", Add(enemy, "Label", new Label3D()), "_head", head, "_rayCast", Add(head, "RayCast", new RayCast3D()),
+			"_animationPlayer", anim, "_shootingMesh", Add(enemy, "Beam", new MeshInstance3D()));
 	}
-	DamagingWall wall = N(enemyManager, "Wall", new DamagingWall { CanShoot = false, CantDie = true, Freeze = true, Position = new Vector3(0, 0, 8) }, "_damage", 2);
-	N(wall, "CollisionShape3D", new CollisionShape3D());
-	wall.Set("_labels", new Array<Label3D> { N(wall, "Label1", new Label3D()), N(wall, "Label2", new Label3D()) });
-	On(N(wall, "Area", new Area3D()), "body_entered", wall, "_OnAreaBodyEntered");
+	DamagingWall wall = Add(enemyManager, "Wall", new DamagingWall { CanShoot = false, CantDie = true, Freeze = true, Position = new Vector3(0, 0, 8) }, "_damage", 2);
+	Add(wall, "CollisionShape3D", new CollisionShape3D());
+	wall.Set("_labels", new Array<Label3D> { Add(wall, "Label1", new Label3D()), Add(wall, "Label2", new Label3D()) });
+	On(Add(wall, "Area", new Area3D()), "body_entered", wall, "_OnAreaBodyEntered");
 
-	PhysycsBody crate = N(level, "Crate", new PhysycsBody { ProcessMode = Pausable, Position = new Vector3(8, 0, 0) });
-	N(crate, "CollisionShape3D", new CollisionShape3D());
+	PhysycsBody crate = Add(level, "Crate", new PhysycsBody { ProcessMode = Pausable, Position = new Vector3(8, 0, 0) });
+	Add(crate, "CollisionShape3D", new CollisionShape3D());
 	foreach (string piece in new[] { "Piece1", "Piece2" })
-		N(N(crate, piece, new RigidBody3D()), "CollisionShape3D", new CollisionShape3D());
-	On(N(crate, "Area", new Area3D()), "body_entered", crate, "_OnAreaBodyEntered");
-	N(level, "Music", new AudioStarter(), "_stream", levelMusic);
+		Add(Add(crate, piece, new RigidBody3D()), "CollisionShape3D", new CollisionShape3D());
+	On(Add(crate, "Area", new Area3D()), "body_entered", crate, "_OnAreaBodyEntered");
+	Add(level, "Music", new AudioStarter(), "_stream", levelMusic);
 	return level;
 }
 level1.Build = () => Level(level2, true);
@@ -151,10 +151,10 @@ level2.Build = () => Level(null, false);
 
 cutscene.Build = () =>
 {
-	Cutscene scene = N(null, "Cutscene", new Cutscene());
-	AnimationPlayer anim = N(scene, "Anim", new AnimationPlayer { Autoplay = "play" });
+	Cutscene scene = Add(null, "Cutscene", new Cutscene());
+	AnimationPlayer anim = Add(scene, "Anim", new AnimationPlayer { Autoplay = "play" });
 	anim.AddAnimation("play", 5, false, new AnimationPlayer.Key(5, scene, "NextLevel"));
-	N(scene, "Music", new AudioStarter(), "_stream", cutsceneMusic);
+	Add(scene, "Music", new AudioStarter(), "_stream", cutsceneMusic);
 	return scene;
 };
 
